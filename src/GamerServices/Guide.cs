@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Toolkit.InputDevices;
 using Velrovia.IO;
 using Microsoft.Xna.Framework.Resources;
 

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 using Velrovia.IO;
 
 namespace Microsoft.Xna.Framework.GamerServices

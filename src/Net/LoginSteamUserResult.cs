@@ -19,6 +19,11 @@ namespace Microsoft.Xna.Framework.Net
         /// <summary>
         /// Login succeeded.
         /// </summary>
-        Success = 2
+        Success = 2,
+
+        /// <summary>
+        /// No result was given.
+        /// </summary>
+        None = 3
      }
 }

@@ -35,7 +35,7 @@ namespace Microsoft.Xna.Framework.Net
 
         internal static StringBuilder stringBuilder = new StringBuilder();
 
-        private const string ServerPass = "<server-password>";
+        internal const string ServerPass = "<server-password>";
         private const string ServerGameHostPassModifier = "SG";
         private static NetOperationCallback<NetworkSession> createSessionCallback;
         private static NetworkSession createSessionSession;
@@ -150,17 +150,7 @@ namespace Microsoft.Xna.Framework.Net
                 throw new NotImplementedException();
             }
         }
-        public bool AllowJoinInProgress
-        {
-            get
-            {
-                throw new NotImplementedException();
-            }
-            set
-            {
-                throw new NotImplementedException();
-            }
-        }
+        public bool AllowJoinInProgress { get; set; }
         public int BytesPerSecondReceived
         {
             get
@@ -176,7 +166,18 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
         public bool IsHost { get; private set; }
-        public bool IsEveryoneReady { get; private set; }
+        public bool IsEveryoneReady
+        {
+            get
+            {
+                foreach (NetworkGamer gamer in AllGamers)
+                {
+                    if (!gamer.IsReady)
+                        return false;
+                }
+                return true;
+            }
+        }
         public NetworkGamer Host { get; private set; }
         public int MaxGamers { get; private set; }
         public int PrivateGamerSlots { get; private set; }
@@ -294,6 +295,8 @@ namespace Microsoft.Xna.Framework.Net
                     }
                 }
             }
+            else if (FalconPeer == null)
+                CreateAndStartFalconPeer(localPort);
 
             if (foundAvaliableSessions != null)foundAvaliableSessions = null;
             #endregion
@@ -706,7 +709,7 @@ namespace Microsoft.Xna.Framework.Net
                 NetworkGamer senderNetworkGamer;
                 if (NetExtensions.TryFindNetworkGamer(RemoteGamers, senderId, out senderNetworkGamer))
                 {
-                    QualityOfService qos = FalconPeer.GetPeerQualityOfService(senderNetworkGamer.FalconPeerId);
+                    FalconUDP.QualityOfService qos = FalconPeer.GetPeerQualityOfService(senderNetworkGamer.FalconPeerId);
                     senderNetworkGamer.Machine.RoundTripTime = qos.RoudTripTime;
                     senderNetworkGamer.Machine.IsNotResponding = qos.IsNotResponding;
 
@@ -1265,6 +1268,19 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
+        internal void SendNotifyIsReady(NetworkGamer gamer)
+        {
+            Packet packet = FalconPeer.BorrowPacketFromPool();
+            packet.WriteByte((byte) NetworkPacketType.NotifyIsReadyChanged);
+            packet.WriteUInt16((ushort)gamer.Id);
+            packet.WriteBool(gamer.IsReady);
+
+            foreach (NetworkMachine machine in this.RemoteMachines)
+            {
+                FalconPeer.EnqueueSendTo(machine.FalconPeerId, SendOptions.ReliableOrdered, packet);
+            }
+        }
+
         private void SendResetIsReady()
         {
             Packet packet = FalconPeer.BorrowPacketFromPool();
@@ -1330,7 +1346,7 @@ namespace Microsoft.Xna.Framework.Net
             }
             else
             {
-                if (findAvaliableSessionsCallback != null)
+                if (joinSessionCallback != null)
                 {
                     var callback = joinSessionCallback;
                     joinSessionCallback = null;

@@ -1,0 +1,9 @@
+namespace Microsoft.Xna.Framework.GamerServices
+{
+    /// <summary>
+    /// Achievements are not supported; the type holds nothing.
+    /// </summary>
+    public sealed class AchievementCollection
+    {
+    }
+}

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Net;
+using Peer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Microsoft.Xna.Framework.Net.Tests
+{
+    /// <summary>
+    /// What every test shares: one game per process (gamer services start once), the game
+    /// server stand-in on its own port, and gamers.cache in a folder of this run.
+    /// </summary>
+    static class World
+    {
+        public const int ServerPort = 47897;
+        public static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "xna-net-tests-" + Environment.ProcessId);
+        public static readonly Harness Harness;
+        public static readonly GameServerStandIn.GameServer Server;
+        static int nextPort = 48000;
+        static int nextTag;
+
+        static World()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigFolder);
+            Harness = new Harness();
+            Server = new GameServerStandIn.GameServer(ServerPort, 259, "news");
+            Server.Start();
+        }
+
+        public static string GamersCachePath
+        {
+            get { return Velrovia.IO.ApplicationData.GetFullPath("gamers.cache"); }
+        }
+
+        /// <summary>
+        /// A port no earlier test used.
+        /// </summary>
+        public static int NewPort()
+        {
+            return nextPort++;
+        }
+
+        /// <summary>
+        /// A gamertag no earlier test used, so the server's accounts don't get in the way.
+        /// </summary>
+        public static string NewTag(string name)
+        {
+            return name + (nextTag++) + "_" + Environment.ProcessId % 1000;
+        }
+
+        /// <summary>
+        /// Ends what an earlier test left behind, and points the library at the server.
+        /// </summary>
+        public static Harness Fresh(int serverPort = ServerPort)
+        {
+            Harness h = Harness;
+            if (h.Session != null && !h.Session.IsDisposed)
+                h.Session.Dispose();
+            h.Session = null;
+            while (Gamer.SignedInGamers.Count > 0)
+                Guide.SignOut(Gamer.SignedInGamers[0]);
+            Guide.StopSignIn();
+            Guide.SimulateOffline = false;
+            NetworkSession.StopFalconPeerIfStarted();
+            File.Delete(GamersCachePath);
+            h.Notifications.Clear();
+            h.Messages.Clear();
+            NetworkSession.SetEndPoints(NewPort(), NewPort(), new IPEndPoint(IPAddress.Loopback, serverPort));
+            NetworkSession.SetUniqueGameName("Tests");
+            NetworkSession.SetGameVersion(259);
+            return h;
+        }
+    }
+
+    /// <summary>
+    /// A second machine: the Peer program in its own process, driven one command a line. While
+    /// the test waits for its output, this process's game keeps pumping.
+    /// </summary>
+    sealed class PeerProcess : IDisposable
+    {
+        private readonly Process process;
+        private readonly List<string> lines = new List<string>();
+
+        public PeerProcess(string name, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Peer.dll"));
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            info.Environment["XDG_CONFIG_HOME"] = Path.Combine(World.ConfigFolder, name);
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data != null)
+                    lock (lines) lines.Add(e.Data);
+            };
+            process.BeginOutputReadLine();
+        }
+
+        public void Send(string command)
+        {
+            process.StandardInput.WriteLine(command);
+            process.StandardInput.Flush();
+        }
+
+        /// <summary>
+        /// Takes the first line not taken yet that starts with the text, or null when none came
+        /// in time.
+        /// </summary>
+        public string WaitFor(string start, int milliseconds = 15000)
+        {
+            string found = null;
+            World.Harness.PumpUntil(() =>
+            {
+                lock (lines)
+                {
+                    found = lines.Find(l => l.StartsWith(start));
+                    if (found != null)
+                        lines.Remove(found);
+                }
+                return found != null;
+            }, milliseconds);
+            return found;
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Send("exit");
+                if (!process.WaitForExit(5000))
+                    process.Kill();
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
