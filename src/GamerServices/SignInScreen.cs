@@ -104,7 +104,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 				result = LoginSteamUserResult.Failed;
 				message = Strings.GuideMessage_FailedToConnect;
 			}
-			else if(response.Result == LoginSteamUserResult.None)
+			else if(response.Result == LoginSteamUserResult.UnknownSteamUser)
 			{
 				result = response.Result;
 				message = Strings.GuideMessage_FailedToSignIn;

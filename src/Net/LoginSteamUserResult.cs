@@ -19,11 +19,6 @@ namespace Microsoft.Xna.Framework.Net
         /// <summary>
         /// Login succeeded.
         /// </summary>
-        Success = 2,
-
-        /// <summary>
-        /// No result was given.
-        /// </summary>
-        None = 3
+        Success = 2
      }
 }

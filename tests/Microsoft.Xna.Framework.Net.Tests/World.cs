@@ -55,6 +55,16 @@ namespace Microsoft.Xna.Framework.Net.Tests
         }
 
         /// <summary>
+        /// A game server of the test's own, for counts that no other test touches.
+        /// </summary>
+        public static GameServerStandIn.GameServer NewServer(string tickerText = "news")
+        {
+            GameServerStandIn.GameServer server = new GameServerStandIn.GameServer(NewPort(), 259, tickerText);
+            server.Start();
+            return server;
+        }
+
+        /// <summary>
         /// Ends what an earlier test left behind, and points the library at the server.
         /// </summary>
         public static Harness Fresh(int serverPort = ServerPort)

@@ -75,13 +75,13 @@ namespace Peer
         /// </summary>
         public SignInResult SignIn(string gamertag, string password)
         {
-            if (!Guide.IsVisible)
-                Guide.ShowSignIn(1, false);
+            Guide.StopSignIn();
+            Guide.ShowSignIn(1, false);
             StoredGamer stored = SignInList.Find(g => g.Gamertag == gamertag);
             if (stored == null)
             {
                 bool created = false;
-                Guide.CreateGamer(gamertag, gamertag + "@example.org", password, true, false, null, null, (gamer, reason) => { stored = gamer; created = true; });
+                Guide.CreateGamer(gamertag, gamertag + "@example.org", password, true, true, null, null, (gamer, reason) => { stored = gamer; created = true; });
                 PumpUntil(() => created);
             }
             SignInResult? result = null;
