@@ -258,6 +258,7 @@ namespace Microsoft.Xna.Framework.Net
 
             RemoteMachines = new List<NetworkMachine>();
             IsDisposed = false;
+            SessionState = NetworkSessionState.Lobby;
 
             #region Create or join FalconPeer 
             
@@ -2263,7 +2264,8 @@ namespace Microsoft.Xna.Framework.Net
         public void Update()
         {
             this.Read();
-            this.Send();
+            if (!this.IsDisposed)
+                this.Send();
         }
 
         public void EndGame()

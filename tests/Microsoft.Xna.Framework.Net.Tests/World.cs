@@ -23,6 +23,11 @@ namespace Microsoft.Xna.Framework.Net.Tests
         public static readonly Harness Harness;
         public static readonly GameServerStandIn.GameServer Server;
         static int nextPort = 48000;
+
+        /// <summary>
+        /// The ports Fresh gave this process's game: its own, and the one it discovers on.
+        /// </summary>
+        public static int LocalPort, RemotePort;
         static int nextTag;
 
         static World()
@@ -81,7 +86,9 @@ namespace Microsoft.Xna.Framework.Net.Tests
             File.Delete(GamersCachePath);
             h.Notifications.Clear();
             h.Messages.Clear();
-            NetworkSession.SetEndPoints(NewPort(), NewPort(), new IPEndPoint(IPAddress.Loopback, serverPort));
+            LocalPort = NewPort();
+            RemotePort = NewPort();
+            NetworkSession.SetEndPoints(LocalPort, RemotePort, new IPEndPoint(IPAddress.Loopback, serverPort));
             NetworkSession.SetUniqueGameName("Tests");
             NetworkSession.SetGameVersion(259);
             return h;
@@ -89,7 +96,7 @@ namespace Microsoft.Xna.Framework.Net.Tests
     }
 
     /// <summary>
-    /// A second machine: the Peer program in its own process, driven one command a line. While
+    /// Another machine: the Peer program in its own process, driven one command a line. While
     /// the test waits for its output, this process's game keeps pumping.
     /// </summary>
     sealed class PeerProcess : IDisposable
@@ -116,6 +123,21 @@ namespace Microsoft.Xna.Framework.Net.Tests
                     lock (lines) lines.Add(e.Data);
             };
             process.BeginOutputReadLine();
+        }
+
+        /// <summary>
+        /// Another machine with its own ports, for this game and the test server, with an
+        /// online gamer signed in.
+        /// </summary>
+        public static PeerProcess SignedIn(string gamertag, int localPort, int remotePort, string gameName = "Tests", int version = 259)
+        {
+            PeerProcess peer = new PeerProcess(gamertag);
+            peer.Send("ports " + localPort + " " + remotePort + " " + World.ServerPort);
+            peer.Send("name " + gameName);
+            peer.Send("version " + version);
+            peer.Send("signin " + gamertag + " pw");
+            Assert.Equal("signedin SignedInOnline", peer.WaitFor("signedin"));
+            return peer;
         }
 
         public void Send(string command)

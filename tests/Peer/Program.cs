@@ -19,6 +19,7 @@ namespace Peer
         static Harness harness;
         static readonly Dictionary<NetworkGamer, bool> readyShown = new Dictionary<NetworkGamer, bool>();
         static int notificationsShown;
+        static AvailableNetworkSessionCollection found;
 
         public static void Main(string[] args)
         {
@@ -77,25 +78,31 @@ namespace Peer
                     Print("signedin " + harness.SignIn(args[1], args[2]));
                     break;
                 case "host":
-                    NetworkSession.CreateAsync(Enum.Parse<NetworkSessionType>(args[1]), 1, int.Parse(args[2]), 0, null, result =>
+                    NetworkSessionProperties properties = new NetworkSessionProperties();
+                    properties[0] = 5;
+                    NetworkSession.CreateAsync(Enum.Parse<NetworkSessionType>(args[1]), 1, int.Parse(args[2]), 0, properties, result =>
                     {
                         if (result.Success)
                             Watch(result.ReturnValue);
                         Print(result.Success ? "hosted" : "hostfailed " + result.NonSuccessMessage);
                     }, args.Length > 3 ? args[3] : null);
                     break;
-                case "join":
-                    NetworkSession.FindAsync(Enum.Parse<NetworkSessionType>(args[1]), 1, null, found =>
+                case "find":
+                    NetworkSession.FindAsync(Enum.Parse<NetworkSessionType>(args[1]), 1, null, sessions =>
                     {
+                        found = sessions;
                         Print("found " + (found == null ? 0 : found.Count));
-                        if (found != null && found.Count > 0)
-                            NetworkSession.JoinAsync(found[0], (result, joined, reason) =>
-                            {
-                                if (joined != null)
-                                    Watch(joined);
-                                Print("joined " + result + " " + reason);
-                            }, 0, args.Length > 2 ? args[2] : null);
+                        foreach (AvailableNetworkSession s in found ?? Enumerable.Empty<AvailableNetworkSession>())
+                            Print("session " + s.HostGamertag + " " + s.CurrentGamerCount + " " + s.OpenPublicGamerSlots + " " + s.HasPassword + " " + s.SessionProperties[0]);
                     });
+                    break;
+                case "join":
+                    NetworkSession.JoinAsync(found[0], (result, joined, reason) =>
+                    {
+                        if (joined != null)
+                            Watch(joined);
+                        Print("joined " + result + " " + reason);
+                    }, 0, args.Length > 1 ? args[1] : null);
                     break;
                 case "send":
                     PacketWriter writer = new PacketWriter();

@@ -15,7 +15,7 @@ namespace Velrovia.IO
         {
             Assembly entry = Assembly.GetEntryAssembly();
             string program = entry == null ? null : entry.GetName().Name;
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 program ?? "Application");
             Directory.CreateDirectory(folder);
             return Path.Combine(folder, fileName);
