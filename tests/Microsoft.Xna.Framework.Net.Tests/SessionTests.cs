@@ -299,6 +299,33 @@ namespace Microsoft.Xna.Framework.Net.Tests
         }
 
         [Fact]
+        public void JoinFailsWhenTheListedHostDoesNotAnswer()
+        {
+            GameServerStandIn.GameServer server = World.NewServer();
+            Peer.Harness harness = World.Fresh(server.Port);
+            try
+            {
+                harness.SignIn(World.NewTag("Ann"), "pw");
+                using (PeerProcess host = PeerProcess.SignedIn(World.NewTag("Bob"), World.NewPort(), World.NewPort(), serverPort: server.Port))
+                {
+                    host.Send("host PlayerMatch 4");
+                    Assert.Equal("hosted", host.WaitFor("hosted"));
+                }
+                AvailableNetworkSession found = Assert.Single(Find(harness, NetworkSessionType.PlayerMatch, null));
+                NetworkSessionJoinResult? result = null;
+
+                NetworkSession.JoinAsync(found, (r, joined, reason) => result = r);
+
+                Assert.True(harness.PumpUntil(() => result != null));
+                Assert.Equal(NetworkSessionJoinResult.SessionNotJoinable, result);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public void NetworkConditionsDelayAndDropTraffic()
         {
             Peer.Harness harness = World.Fresh();

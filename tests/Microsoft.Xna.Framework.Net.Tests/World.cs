@@ -129,10 +129,10 @@ namespace Microsoft.Xna.Framework.Net.Tests
         /// Another machine with its own ports, for this game and the test server, with an
         /// online gamer signed in.
         /// </summary>
-        public static PeerProcess SignedIn(string gamertag, int localPort, int remotePort, string gameName = "Tests", int version = 259)
+        public static PeerProcess SignedIn(string gamertag, int localPort, int remotePort, string gameName = "Tests", int version = 259, int serverPort = World.ServerPort)
         {
             PeerProcess peer = new PeerProcess(gamertag);
-            peer.Send("ports " + localPort + " " + remotePort + " " + World.ServerPort);
+            peer.Send("ports " + localPort + " " + remotePort + " " + serverPort);
             peer.Send("name " + gameName);
             peer.Send("version " + version);
             peer.Send("signin " + gamertag + " pw");
