@@ -16,7 +16,7 @@ namespace Microsoft.Xna.Framework.Net.Tests
             return new SignedInGamer { Gamertag = gamertag, Email = gamertag + "@example.org", Code = SignInScreen.GetPassHash("pw"), SavePassword = true, GamerData = gamerData };
         }
 
-        static List<SignedInGamer> Read()
+        internal static List<SignedInGamer> Read()
         {
             List<SignedInGamer> gamers;
             Assert.True(GamersLocalStorage.TryReadGamersFromFile(out gamers));

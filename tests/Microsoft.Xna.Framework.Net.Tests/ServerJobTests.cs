@@ -62,9 +62,7 @@ namespace Microsoft.Xna.Framework.Net.Tests
 
             Assert.Equal(tag, created.Gamertag);
             Assert.Equal(new byte[] { 5 }, created.Data);
-            List<SignedInGamer> stored;
-            GamersLocalStorage.TryReadGamersFromFile(out stored);
-            Assert.Equal(SignInScreen.GetPassHash("pw"), Assert.Single(stored).Code);
+            Assert.Equal(SignInScreen.GetPassHash("pw"), Assert.Single(GamersCacheTests.Read()).Code);
             Assert.Equal(SignInResult.SignedInOnline, SignIn(harness, created, "pw").Item1);
 
             Assert.Null(Create(harness, tag.ToUpperInvariant(), null, null, out reason));
@@ -137,9 +135,7 @@ namespace Microsoft.Xna.Framework.Net.Tests
 
         static List<string> ReadStoredTags()
         {
-            List<SignedInGamer> stored;
-            GamersLocalStorage.TryReadGamersFromFile(out stored);
-            return stored.ConvertAll(g => g.Gamertag);
+            return GamersCacheTests.Read().ConvertAll(g => g.Gamertag);
         }
 
         [Fact]
@@ -204,9 +200,7 @@ namespace Microsoft.Xna.Framework.Net.Tests
             Assert.Empty(Gamer.SignedInGamers);
             Assert.Contains("Player \"" + tag + "\" has signed out", harness.Notifications);
             Assert.Equal(signedIn - 1, Statistics(harness)[0]);
-            List<SignedInGamer> stored;
-            GamersLocalStorage.TryReadGamersFromFile(out stored);
-            Assert.False(Assert.Single(stored).SignInAutomatically);
+            Assert.False(Assert.Single(GamersCacheTests.Read()).SignInAutomatically);
         }
 
         [Fact]
