@@ -368,6 +368,8 @@ namespace Microsoft.Xna.Framework.GamerServices
             sb.Append( "SteamID: " ).Append(steamId);
             Logger.Log(LogCategory.User, "Guide.TrySignInSteamUser()", sb);
 
+            signInCallback = null;
+
             signInScreen.SignInSteamUserAsync(steamId, langCode, (NetOperationResult<SignInSteamUserReturnValues> result) =>
             {
                 callback(result.ReturnValue.LoginSteamUserResult, result.NonSuccessMessage);

@@ -1,4 +1,3 @@
-using System;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Resources;
 

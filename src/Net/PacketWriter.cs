@@ -1,5 +1,3 @@
-using System;
-
 using FalconUDP;
 
 namespace Microsoft.Xna.Framework.Net

@@ -146,7 +146,7 @@ namespace GameServerStandIn
                         OnEditGamer(peerId, EditGamerMessage.Deserialize(packet));
                         break;
                     case ServerMessageType.AddUpdateGamerData:
-                        OnAddUpdateGamerData(AddUpdateGamerDataMessage.Deserialize(packet));
+                        OnAddUpdateGamerData(peerId, AddUpdateGamerDataMessage.Deserialize(packet));
                         break;
                     case ServerMessageType.Log:
                         OnLog(LogMessage.Deserialize(packet));
@@ -350,10 +350,12 @@ namespace GameServerStandIn
             }
         }
 
-        private void OnAddUpdateGamerData(AddUpdateGamerDataMessage msg)
+        private void OnAddUpdateGamerData(int peerId, AddUpdateGamerDataMessage msg)
         {
             Account account = FindAccountByTag(msg.Gamertag);
-            if (account != null && CodesMatch(account.Code, msg.Code))
+            HashSet<string> tags;
+            bool signedInHere = account != null && this.signedInByPeer.TryGetValue(peerId, out tags) && tags.Contains(account.Gamertag);
+            if (account != null && (signedInHere || CodesMatch(account.Code, msg.Code)))
                 account.GamerData = msg.GamerData;
         }
 

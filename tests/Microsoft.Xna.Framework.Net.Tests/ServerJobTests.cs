@@ -149,6 +149,9 @@ namespace Microsoft.Xna.Framework.Net.Tests
             Create(harness, tag, steamId, null, out reason);
             ForgetStoredGamers();
             List<LoginSteamUserResult> results = new List<LoginSteamUserResult>();
+            int guestCallbacks = 0;
+            Guide.SignInGamer(new StoredGamer { Gamertag = "Guest" }, null, "en", (r, why) => guestCallbacks++);
+            Guide.SignOut(Gamer.SignedInGamers[0]);
 
             Guide.TrySignInSteamUser(steamId + 1, "en", (r, why) => results.Add(r));
             Assert.True(harness.PumpUntil(() => results.Count == 1));
@@ -156,6 +159,7 @@ namespace Microsoft.Xna.Framework.Net.Tests
             Assert.True(harness.PumpUntil(() => results.Count == 2));
 
             Assert.Equal(new[] { LoginSteamUserResult.UnknownSteamUser, LoginSteamUserResult.Success }, results);
+            Assert.Equal(1, guestCallbacks);
             Assert.Equal(tag, Assert.Single(Gamer.SignedInGamers).Gamertag);
             Assert.Equal(new[] { tag }, ReadStoredTags());
         }
@@ -334,13 +338,17 @@ namespace Microsoft.Xna.Framework.Net.Tests
         {
             Peer.Harness harness = World.Fresh();
             string tag = World.NewTag("Ann");
+            Guide.ShowSignIn(1, false);
+            bool created = false;
+            Guide.CreateGamer(tag, tag + "@example.org", "pw", false, false, null, null, (g, r) => created = true);
+            Assert.True(harness.PumpUntil(() => created));
             harness.SignIn(tag, "pw");
             Gamer.SignedInGamers[0].GamerData = new byte[] { 4, 2 };
 
             NetworkSession.AddUpdateGamerData();
             harness.PumpFor(300);
             Guide.SignOut(Gamer.SignedInGamers[0]);
-            GamersLocalStorage.TryAddOrUpdateStoredGamer(new SignedInGamer { Gamertag = tag, Code = SignInScreen.GetPassHash("pw"), SavePassword = true });
+            GamersLocalStorage.TryAddOrUpdateStoredGamer(new SignedInGamer { Gamertag = tag });
             harness.SignIn(tag, "pw");
 
             Assert.Equal(new byte[] { 4, 2 }, Gamer.SignedInGamers[0].GamerData);
