@@ -311,7 +311,7 @@ namespace Microsoft.Xna.Framework.Net
                     int gamerId;
                     if (this.TryGetNewGamerId(true, gamer.IsHidden, out gamerId))
                     {
-                        LocalNetworkGamer networkGamer = new LocalNetworkGamer(this, gamer, gamerId, this.Host == null);
+                        LocalNetworkGamer networkGamer = new LocalNetworkGamer(this, gamer, gamerId, this.Host == null && !gamer.IsGuest);
                         networkGamer.IsHidden = (gamer.SignInOptions & SignInOptions.Hidden) == SignInOptions.Hidden;
                         if (this.Host == null && !networkGamer.IsGuest)
                             this.Host = networkGamer;
@@ -708,7 +708,8 @@ namespace Microsoft.Xna.Framework.Net
                 int senderId = packet.ReadUInt16();
 
                 NetworkGamer senderNetworkGamer;
-                if (NetExtensions.TryFindNetworkGamer(RemoteGamers, senderId, out senderNetworkGamer))
+                if (NetExtensions.TryFindNetworkGamer(RemoteGamers, senderId, out senderNetworkGamer)
+                    || networkMachinesJustFullyJoint.Any(m => NetExtensions.TryFindNetworkGamer(m.Gamers, senderId, out senderNetworkGamer)))
                 {
                     FalconUDP.QualityOfService qos = FalconPeer.GetPeerQualityOfService(senderNetworkGamer.FalconPeerId);
                     senderNetworkGamer.Machine.RoundTripTime = qos.RoudTripTime;
@@ -1001,7 +1002,7 @@ namespace Microsoft.Xna.Framework.Net
                        // the host
                        machine.FalconPeerId = packet.PeerId;
                        networkMachinesJustFullyJoint.Enqueue(machine);
-                       session.Host = machine.Gamers[0];
+                       session.Host = machine.Gamers.FirstOrDefault(g => g.IsHost);
                    }
                    else
                    {

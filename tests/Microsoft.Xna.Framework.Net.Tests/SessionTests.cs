@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using Microsoft.Xna.Framework.GamerServices;
 using Xunit;
 
@@ -187,6 +189,60 @@ namespace Microsoft.Xna.Framework.Net.Tests
                 Assert.Equal(8, gamer.ReceiveData(reader, out sender));
                 Assert.Equal(bob, sender.Gamertag);
                 Assert.Equal((byte)'h', reader.ReadByte());
+            }
+        }
+
+        [Fact]
+        public void GuestSignedInFirstIsNotTakenForTheHost()
+        {
+            Peer.Harness harness = World.Fresh();
+            string ann = World.NewTag("Ann");
+            Guide.ShowSignIn(1, false);
+            Guide.SignInGamer(harness.SignInList.Find(g => g.Gamertag == "Guest"), "", "en");
+            NetworkSession session;
+            using (PeerProcess joiner = HostAndJoin(harness, ann, World.NewTag("Bob"), out session))
+            {
+                Assert.Equal(ann, session.Host.Gamertag);
+                Assert.Equal(new[] { false, true }, session.LocalGamers.Select(g => g.IsHost));
+                Assert.Equal("gamerjoined Guest False " + ann, joiner.WaitFor("gamerjoined Guest"));
+                Assert.Equal("gamerjoined " + ann + " True " + ann, joiner.WaitFor("gamerjoined " + ann));
+            }
+        }
+
+        [Fact]
+        public void DataSentAsAGamerJoinsReachesItsMachine()
+        {
+            Peer.Harness harness = World.Fresh();
+            string ann = World.NewTag("Ann");
+            harness.SignIn(ann, "pw");
+            NetworkSession session = Host(harness, NetworkSessionType.SystemLink);
+            bool welcomed = false;
+            session.GamerJoined += (s, e) =>
+            {
+                if (!e.Gamer.IsLocal)
+                {
+                    Send(session.LocalGamers[0], "welcome", SendDataOptions.ReliableInOrder);
+                    welcomed = true;
+                }
+            };
+            using (PeerProcess joiner = PeerProcess.SignedIn(World.NewTag("Bob"), World.RemotePort, World.LocalPort))
+            {
+                joiner.Send("find SystemLink");
+                Assert.Equal("found 1", joiner.WaitFor("found"));
+                joiner.Send("join");
+
+                // Read alone until the welcome is queued, so that it goes out with the join response
+                harness.Session = null;
+                Stopwatch waited = Stopwatch.StartNew();
+                while (!welcomed && waited.ElapsedMilliseconds < 10000)
+                {
+                    session.Read();
+                    Thread.Sleep(5);
+                }
+                session.Send();
+                harness.Session = session;
+
+                Assert.Equal("data " + ann + " welcome", joiner.WaitFor("data"));
             }
         }
 

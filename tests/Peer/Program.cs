@@ -138,7 +138,7 @@ namespace Peer
         static void Watch(NetworkSession session)
         {
             harness.Session = session;
-            session.GamerJoined += (s, e) => Print("gamerjoined " + e.Gamer.Gamertag);
+            session.GamerJoined += (s, e) => Print("gamerjoined " + e.Gamer.Gamertag + " " + e.Gamer.IsHost + " " + session.Host.Gamertag);
             session.GamerLeft += (s, e) => Print("gamerleft " + e.Gamer.Gamertag);
             session.GameStarted += (s, e) => Print("gamestarted");
             session.GameEnded += (s, e) => Print("gameended");
