@@ -305,7 +305,10 @@ namespace Microsoft.Xna.Framework.Net.Tests
                 Join(joiner, "SystemLink");
                 joiner.Send("lost");
                 Assert.True(harness.PumpUntil(() => left.Count == 3));
-                joiner.Send("dispose");
+                Assert.Equal("sessionended HostEndedSession", joiner.WaitFor("sessionended"));
+                Assert.NotNull(joiner.WaitFor("notify Server disconnected"));
+                joiner.Send("signin " + bob + " pw");
+                Assert.Equal("signedin SignedInOnline", joiner.WaitFor("signedin"));
 
                 Join(joiner, "SystemLink");
                 Assert.True(harness.PumpUntil(() => session.RemoteGamers.Count == 1));

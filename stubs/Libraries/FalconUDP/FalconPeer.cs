@@ -22,7 +22,7 @@ namespace FalconUDP
         private enum Kind : byte
         {
             JoinRequest = 1, JoinAccept, JoinReject, Bye, DiscoverRequest, DiscoverReply,
-            PunchRequest, PunchReply, Ping, Pong, Data,
+            PunchRequest, PunchReply, Ping, Pong, Data, KeepAlive,
         }
 
         private sealed class RemotePeer
@@ -30,7 +30,7 @@ namespace FalconUDP
             public int Id;
             public IPEndPoint EndPoint;
             public List<KeyValuePair<SendOptions, byte[]>> Queue = new List<KeyValuePair<SendOptions, byte[]>>();
-            public TimeSpan LastReceived, RoundTripTime, LastInOrderDue;
+            public TimeSpan LastReceived, LastSent, RoundTripTime, LastInOrderDue;
         }
 
         private sealed class PendingJoin
@@ -67,6 +67,8 @@ namespace FalconUDP
         private static readonly TimeSpan JoinTimeout = TimeSpan.FromSeconds(3);
         private static readonly TimeSpan JoinResendInterval = TimeSpan.FromMilliseconds(500);
         private static readonly TimeSpan NotRespondingAfter = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan KeepAliveAfter = TimeSpan.FromSeconds(1);
+        private static readonly TimeSpan DropSilentPeerAfter = TimeSpan.FromSeconds(10);
 
         private readonly Action<Packet> processReceivedPacket;
         private readonly Stopwatch stopwatch = new Stopwatch();
@@ -144,13 +146,14 @@ namespace FalconUDP
         }
 
         /// <summary>
-        /// Says bye to every peer, then closes the socket.
+        /// Says bye to every peer, then closes the socket; PeerDropped is not raised.
         /// </summary>
         public void Stop()
         {
             if (!this.IsStarted)
                 return;
-            RemoveAllPeers();
+            foreach (int id in this.peers.Keys.ToList())
+                SayByeAndForget(id);
             this.IsStarted = false;
             this.socket.Dispose();
             this.socket = null;
@@ -306,6 +309,7 @@ namespace FalconUDP
                         due = due < peer.LastInOrderDue ? peer.LastInOrderDue : due;
                         peer.LastInOrderDue = due;
                     }
+                    peer.LastSent = now;
                     if (due <= now)
                         SendRaw(peer.EndPoint, item.Value);
                     else
@@ -316,19 +320,13 @@ namespace FalconUDP
         }
 
         /// <summary>
-        /// Sends what is queued for the peer, delayed datagrams included, then a bye, then forgets it.
+        /// Sends what is queued for the peer, delayed datagrams included, then a bye, then forgets it
+        /// and raises PeerDropped, as the other side does when the bye arrives.
         /// </summary>
         public void RemovePeer(int peerId)
         {
-            if (!this.peers.TryGetValue(peerId, out RemotePeer peer))
-                return;
-            foreach (DelayedDatagram d in this.delayed.Where(d => d.PeerId == peerId))
-                SendRaw(d.EndPoint, d.Datagram);
-            this.delayed.RemoveAll(d => d.PeerId == peerId);
-            foreach (KeyValuePair<SendOptions, byte[]> item in peer.Queue)
-                SendRaw(peer.EndPoint, item.Value);
-            SendRaw(peer.EndPoint, Control(Kind.Bye, 0, null, 0, null, null));
-            this.peers.Remove(peerId);
+            if (SayByeAndForget(peerId))
+                PeerDropped?.Invoke(peerId);
         }
 
         public void RemoveAllPeers() => RemoveAllPeersExcept(0);
@@ -337,6 +335,20 @@ namespace FalconUDP
         {
             foreach (int id in this.peers.Keys.Where(id => id != peerId).ToList())
                 RemovePeer(id);
+        }
+
+        private bool SayByeAndForget(int peerId)
+        {
+            if (!this.peers.TryGetValue(peerId, out RemotePeer peer))
+                return false;
+            foreach (DelayedDatagram d in this.delayed.Where(d => d.PeerId == peerId))
+                SendRaw(d.EndPoint, d.Datagram);
+            this.delayed.RemoveAll(d => d.PeerId == peerId);
+            foreach (KeyValuePair<SendOptions, byte[]> item in peer.Queue)
+                SendRaw(peer.EndPoint, item.Value);
+            SendRaw(peer.EndPoint, Control(Kind.Bye, 0, null, 0, null, null));
+            this.peers.Remove(peerId);
+            return true;
         }
 
         /// <summary>
@@ -361,7 +373,7 @@ namespace FalconUDP
                         continue;
                     break;
                 }
-                if (this.collectingStatistics)
+                if (this.collectingStatistics && this.receiveBuffer[0] != (byte)Kind.KeepAlive)
                     this.Statistics.AddBytesReceived(size);
                 HandleDatagram(ToLoopback((IPEndPoint)from), size);
             }
@@ -413,11 +425,7 @@ namespace FalconUDP
                     break;
                 case Kind.Bye:
                     if (peer != null)
-                    {
-                        this.peers.Remove(peer.Id);
-                        this.delayed.RemoveAll(d => d.PeerId == peer.Id);
-                        PeerDropped?.Invoke(peer.Id);
-                    }
+                        Drop(peer);
                     break;
                 case Kind.DiscoverRequest:
                     if (this.replyToDiscoveryRequests || (token.HasValue && this.assistedTokens.Contains(token)))
@@ -493,8 +501,29 @@ namespace FalconUDP
                 : new FalconOperationResult<int>(false, reason ?? "Join refused."));
         }
 
+        private void Drop(RemotePeer peer)
+        {
+            this.peers.Remove(peer.Id);
+            this.delayed.RemoveAll(d => d.PeerId == peer.Id);
+            PeerDropped?.Invoke(peer.Id);
+        }
+
         private void HandleTimers(TimeSpan now)
         {
+            // a peer that went without a bye falls silent; the other side ignores a keep-alive, and
+            // neither side counts it in the statistics
+            foreach (RemotePeer peer in this.peers.Values.ToList())
+            {
+                if (!this.peers.ContainsKey(peer.Id))
+                    continue; // an earlier PeerDropped handler removed it
+                if (now - peer.LastReceived >= DropSilentPeerAfter)
+                    Drop(peer);
+                else if (now - peer.LastSent >= KeepAliveAfter)
+                {
+                    peer.LastSent = now;
+                    SendRaw(peer.EndPoint, Control(Kind.KeepAlive, 0, null, 0, null, null));
+                }
+            }
             foreach (PendingJoin join in this.pendingJoins.ToList())
             {
                 if (now - join.StartedAt >= JoinTimeout)
@@ -561,7 +590,7 @@ namespace FalconUDP
 
         private RemotePeer AddPeer(IPEndPoint endPoint)
         {
-            RemotePeer peer = new RemotePeer { Id = this.nextPeerId++, EndPoint = endPoint, LastReceived = this.stopwatch.Elapsed };
+            RemotePeer peer = new RemotePeer { Id = this.nextPeerId++, EndPoint = endPoint, LastReceived = this.stopwatch.Elapsed, LastSent = this.stopwatch.Elapsed };
             this.peers.Add(peer.Id, peer);
             return peer;
         }
@@ -591,7 +620,7 @@ namespace FalconUDP
             {
                 // the stand-in's network is this machine: only 127.0.0.1 is ever sent to
                 this.socket.SendTo(datagram, new IPEndPoint(IPAddress.Loopback, endPoint.Port));
-                if (this.collectingStatistics)
+                if (this.collectingStatistics && datagram[0] != (byte)Kind.KeepAlive)
                     this.Statistics.AddBytesSent(datagram.Length);
             }
             catch (SocketException)
