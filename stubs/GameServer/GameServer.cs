@@ -353,9 +353,10 @@ namespace GameServerStandIn
         private void OnAddUpdateGamerData(int peerId, AddUpdateGamerDataMessage msg)
         {
             Account account = FindAccountByTag(msg.Gamertag);
+            if (account == null)
+                return;
             HashSet<string> tags;
-            bool signedInHere = account != null && this.signedInByPeer.TryGetValue(peerId, out tags) && tags.Contains(account.Gamertag);
-            if (account != null && (signedInHere || CodesMatch(account.Code, msg.Code)))
+            if ((this.signedInByPeer.TryGetValue(peerId, out tags) && tags.Contains(account.Gamertag)) || CodesMatch(account.Code, msg.Code))
                 account.GamerData = msg.GamerData;
         }
 
