@@ -161,7 +161,8 @@ namespace Microsoft.Xna.Framework.GamerServices
 				throw new InvalidOperationException(string.Format("{0} not found", gamer.Gamertag));
 
 			var hash = GetPassHash(pass);
-			GamerSigningIn.Code = hash;
+			if(!GamerSigningIn.SavePassword)
+				GamerSigningIn.Code = hash;
 			if(Guide.SimulateOffline || !FalconUDP.FalconPeer.GetIsNetworkAvaliable())
 			{
 				var r = new SignInReturnValues(gamer.Gamertag, string.Empty, GamerSigningIn.GamerData, false, null, null);

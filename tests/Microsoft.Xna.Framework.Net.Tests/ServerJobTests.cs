@@ -100,10 +100,12 @@ namespace Microsoft.Xna.Framework.Net.Tests
             GamersLocalStorage.TryAddOrUpdateStoredGamer(new SignedInGamer { Gamertag = "Ann", Code = SignInScreen.GetPassHash("pw"), SavePassword = true });
             Guide.ShowSignIn(1, false);
 
-            Assert.Equal(SignInResult.SignedInLocally, SignIn(harness, harness.SignInList[0], "pw").Item1);
+            Assert.Equal(SignInResult.SignedInLocally, SignIn(harness, harness.SignInList[0], "other").Item1);
 
             Assert.False(Assert.Single(Gamer.SignedInGamers).IsSignedInToLive);
             Assert.Contains("Failed to connect, offline only.", harness.Notifications);
+            Assert.True(Guide.PersistGamers());
+            Assert.Equal(SignInScreen.GetPassHash("pw"), Assert.Single(GamersCacheTests.Read()).Code);
         }
 
         [Fact]
