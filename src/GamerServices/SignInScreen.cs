@@ -302,7 +302,8 @@ namespace Microsoft.Xna.Framework.GamerServices
 							Email = messsage.Email,
 							Code = testCode,
 							SavePassword = true,
-							SignInAutomatically = false
+							SignInAutomatically = false,
+							GamerData = messsage.GamerData
 						};
 						LocallyStoredGamers.Add(GamerSigningIn);
 						GamersLocalStorage.TryAddOrUpdateStoredGamer(GamerSigningIn);
@@ -318,6 +319,9 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void ProcessRequestProfileResponse(RequestProfileResponse response)
 		{
+			if(!IsRetrievingProfile)
+				return;
+
 			CallRequestProfileCallback(true, null, response);
 		}
 

@@ -786,6 +786,7 @@ namespace Microsoft.Xna.Framework.Net
             if (hasSessionProperties)
                 SessionProperties.WriteToPacket(packet);
             FalconPeer.EnqueueSendTo(falconPeerId, SendOptions.ReliableOrdered, packet);
+            FalconPeer.ReturnPacketToPool(packet);
         }
 
         private static void ProcessAvaliableSessionResponse(Packet packet)
@@ -857,6 +858,7 @@ namespace Microsoft.Xna.Framework.Net
             }
 
             FalconPeer.EnqueueSendTo(avaliableSession.FalconPeerId, SendOptions.ReliableOrdered, packet);
+            FalconPeer.ReturnPacketToPool(packet);
         }
 
         private void ProcessJoinSession(Packet packet)
@@ -1777,7 +1779,11 @@ namespace Microsoft.Xna.Framework.Net
             if (!result.Success)
             {
                 if (findAvaliableSessionsCallback != null)
-                    findAvaliableSessionsCallback(null);
+                {
+                    var callback = findAvaliableSessionsCallback;
+                    findAvaliableSessionsCallback = null;
+                    callback(null);
+                }
                 return;
             }
             

@@ -125,14 +125,19 @@ namespace Microsoft.Xna.Framework.Net.Tests
             retrieve(World.NewTag("Nobody"));
             Assert.True(harness.PumpUntil(() => results.Count == 1));
             retrieve(tag + "@example.org");
+            SignInScreen.Instance.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(11)));
+            harness.PumpFor(1000);
+            retrieve(tag + "@example.org");
             Assert.True(harness.PumpUntil(() => signedIn != null));
             retrieve(tag);
 
-            Assert.Equal(new[] { RequestProfileResult.UnkownGamer, RequestProfileResult.Success, RequestProfileResult.OtherFailure }, results);
-            Assert.Equal("already have profile", reasons[2]);
+            Assert.Equal(new[] { RequestProfileResult.UnkownGamer, RequestProfileResult.OtherFailure, RequestProfileResult.Success, RequestProfileResult.OtherFailure }, results);
+            Assert.Equal("timed-out", reasons[1]);
+            Assert.Equal("already have profile", reasons[3]);
             Assert.Equal(SignInResult.SignedInOnline, signedIn);
             Assert.Equal(tag, Assert.Single(Gamer.SignedInGamers).Gamertag);
             Assert.Contains(tag, ReadStoredTags());
+            Assert.Single(SignInScreen.Instance.LocallyStoredGamers, g => g.Gamertag == tag);
         }
 
         static List<string> ReadStoredTags()
@@ -237,6 +242,12 @@ namespace Microsoft.Xna.Framework.Net.Tests
                 Assert.True(harness.PumpUntil(() => result != null));
                 Assert.False(result.Success);
                 Assert.NotNull(result.NonSuccessMessage);
+
+                int findCalls = 0;
+                NetworkSession.FindAsync(NetworkSessionType.PlayerMatch, 1, null, sessions => findCalls++);
+                Assert.True(harness.PumpUntil(() => findCalls == 1));
+                harness.PumpFor(2000);
+                Assert.Equal(1, findCalls);
             }
             finally
             {
