@@ -34,7 +34,7 @@ namespace Microsoft.Xna.Framework.Net
             packet.WriteStringPrefixSize(this.SearchText, Encoding.UTF8);
         }
 
-        public static GetLeaderboadDataMessage Desearlize(Packet packet)
+        public static GetLeaderboadDataMessage Deserialize(Packet packet)
         {
             GetLeaderboadDataMessage msg = new GetLeaderboadDataMessage();
             msg.Type = (LeaderboardType)packet.ReadByte();

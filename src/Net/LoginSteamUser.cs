@@ -24,7 +24,7 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
-        public static LoginSteamUser Deseralize(Packet packet)
+        public static LoginSteamUser Deserialize(Packet packet)
         {
             var message = new LoginSteamUser();
             message.SteamId = packet.ReadUInt64();

@@ -21,7 +21,7 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
-        public static LoginSteamUserResponse Deseralize(Packet packet, int gameVersion)
+        public static LoginSteamUserResponse Deserialize(Packet packet, int gameVersion)
         {
             var message = new LoginSteamUserResponse();
             message.Result = (LoginSteamUserResult)packet.ReadByte();

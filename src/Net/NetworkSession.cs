@@ -1453,7 +1453,7 @@ namespace Microsoft.Xna.Framework.Net
                 case ServerMessageType.RequestIntroductionResponse:
                     if (joinSessionCallback == null)
                         return;
-                    var requestIntroductionResponse = RequestIntroductionResponseMessage.Deseralize(packet);
+                    var requestIntroductionResponse = RequestIntroductionResponseMessage.Deserialize(packet);
                     if (requestIntroductionResponse.Success)
                     {
                         FalconPeer.PunchThroughToAsync(avaliableSessionJoining.HostIPEndPoints,
@@ -1574,7 +1574,7 @@ namespace Microsoft.Xna.Framework.Net
                     if (serverStatisticksCallback == null)
                         return;
 
-                    ServerStatisticsResponse serverStatisticsResponse = ServerStatisticsResponse.Deseralize(packet, gameVersion);
+                    ServerStatisticsResponse serverStatisticsResponse = ServerStatisticsResponse.Deserialize(packet, gameVersion);
                     serverStatisticksCallback(serverStatisticsResponse.SignedInGamerProfiles,
                         serverStatisticsResponse.OnlineGames, 
                         serverStatisticsResponse.TickerText, 
@@ -1585,7 +1585,7 @@ namespace Microsoft.Xna.Framework.Net
 
                 case ServerMessageType.RequestProfileResponse:
 
-                    RequestProfileResponse requestProfileResponse = RequestProfileResponse.Deseralize(packet, gameVersion);
+                    RequestProfileResponse requestProfileResponse = RequestProfileResponse.Deserialize(packet, gameVersion);
 
                     if (SignInScreen.Instance != null)
                         SignInScreen.Instance.ProcessRequestProfileResponse(requestProfileResponse);
@@ -1594,7 +1594,7 @@ namespace Microsoft.Xna.Framework.Net
 
                 case ServerMessageType.LoginSteamUserResponse:
 
-                    LoginSteamUserResponse loginSteamUserResponse = LoginSteamUserResponse.Deseralize(packet, gameVersion);
+                    LoginSteamUserResponse loginSteamUserResponse = LoginSteamUserResponse.Deserialize(packet, gameVersion);
                     if (SignInScreen.Instance != null)
                         SignInScreen.Instance.ProcessSignInSteamUserResponse(loginSteamUserResponse, false);
                     break;

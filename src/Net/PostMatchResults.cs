@@ -51,7 +51,7 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
-        public static PostMatchResults Deseralize(Packet packet)
+        public static PostMatchResults Deserialize(Packet packet)
         {
             var response = new PostMatchResults();
             response.IsTeamGame = packet.ReadBool();

@@ -14,7 +14,7 @@ namespace Microsoft.Xna.Framework.Net
             LogonMessage.Serialize(packet);
         }
 
-        public static RequestProfileRequest Deseralize(Packet packet)
+        public static RequestProfileRequest Deserialize(Packet packet)
         {
             var message = new RequestProfileRequest();
             message.LogonMessage = GamerLogonMessage.Deserialize(packet);

@@ -30,7 +30,7 @@ namespace Microsoft.Xna.Framework.Net
         /// <summary>
         /// The game version is passed on because it decides the inner message's layout.
         /// </summary>
-        public static RequestProfileResponse Deseralize(Packet packet, int gameVersion)
+        public static RequestProfileResponse Deserialize(Packet packet, int gameVersion)
         {
             var message = new RequestProfileResponse();
             message.Result = (RequestProfileResult)packet.ReadByte();

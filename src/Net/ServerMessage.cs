@@ -314,7 +314,7 @@ namespace Microsoft.Xna.Framework.Net
             packet.WriteStringPrefixSize(this.Password, Encoding.UTF8);
         }
 
-        public static RequestIntroductionMessage Deseralize(Packet packet)
+        public static RequestIntroductionMessage Deserialize(Packet packet)
         {
             RequestIntroductionMessage message = new RequestIntroductionMessage();
 
@@ -338,7 +338,7 @@ namespace Microsoft.Xna.Framework.Net
             packet.WriteGuid(this.Token);
         }
 
-        public static RequestIntroductionResponseMessage Deseralize(Packet packet)
+        public static new RequestIntroductionResponseMessage Deserialize(Packet packet)
         {
             return new RequestIntroductionResponseMessage
             {

@@ -44,7 +44,7 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
-        public static ServerStatisticsResponse Deseralize(Packet packet, int gameVersion)
+        public static ServerStatisticsResponse Deserialize(Packet packet, int gameVersion)
         {
             var msg = new ServerStatisticsResponse(gameVersion);
             msg.SignedInGamerProfiles = packet.ReadVariableLengthInt32();

@@ -28,7 +28,7 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
-        public static UpdateGameProperties Deseralize(Packet packet)
+        public static UpdateGameProperties Deserialize(Packet packet)
         {
             var message = new UpdateGameProperties();
             var countOfProperties = packet.ReadByte();

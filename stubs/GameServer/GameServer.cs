@@ -137,10 +137,10 @@ namespace GameServerStandIn
                         OnGamerLogout(peerId, GamerLogoutMessage.Deserialize(packet));
                         break;
                     case ServerMessageType.RequestProfile:
-                        OnRequestProfile(peerId, RequestProfileRequest.Deseralize(packet));
+                        OnRequestProfile(peerId, RequestProfileRequest.Deserialize(packet));
                         break;
                     case ServerMessageType.LoginSteamUser:
-                        OnLoginSteamUser(peerId, LoginSteamUser.Deseralize(packet));
+                        OnLoginSteamUser(peerId, LoginSteamUser.Deserialize(packet));
                         break;
                     case ServerMessageType.EditGamer:
                         OnEditGamer(peerId, EditGamerMessage.Deserialize(packet));
@@ -158,7 +158,7 @@ namespace GameServerStandIn
                         OnUpdateGame(peerId, UpdateGameMessage.Deserialize(packet));
                         break;
                     case ServerMessageType.UpdateGameProperties:
-                        OnUpdateGameProperties(peerId, UpdateGameProperties.Deseralize(packet));
+                        OnUpdateGameProperties(peerId, UpdateGameProperties.Deserialize(packet));
                         break;
                     case ServerMessageType.RemoveGame:
                         RemoveGameMessage.Deserialize(packet);
@@ -168,7 +168,7 @@ namespace GameServerStandIn
                         OnGetGames(peerId, GetGamesMessage.Deserialize(packet));
                         break;
                     case ServerMessageType.RequestIntroduction:
-                        OnRequestIntroduction(peerId, RequestIntroductionMessage.Deseralize(packet));
+                        OnRequestIntroduction(peerId, RequestIntroductionMessage.Deserialize(packet));
                         break;
                     case ServerMessageType.GetServerStatistics:
                         OnGetServerStatistics(peerId);
@@ -184,10 +184,10 @@ namespace GameServerStandIn
                         OnChatMessage(ChatMessage.Deserialize(packet));
                         break;
                     case ServerMessageType.PostMatchResults:
-                        OnPostMatchResults(PostMatchResults.Deseralize(packet));
+                        OnPostMatchResults(PostMatchResults.Deserialize(packet));
                         break;
                     case ServerMessageType.GetLeaderboardData:
-                        OnGetLeaderboardData(peerId, GetLeaderboadDataMessage.Desearlize(packet));
+                        OnGetLeaderboardData(peerId, GetLeaderboadDataMessage.Deserialize(packet));
                         break;
                     default:
                         Console.Error.WriteLine("GameServer: ignored " + type + " from peer " + peerId);

@@ -81,8 +81,8 @@ namespace Microsoft.Xna.Framework.Net.Tests
             ServerStatisticsResponse stats = new ServerStatisticsResponse(259) { SignedInGamerProfiles = 300, OnlineGames = 2, TickerText = "", ChatMessageAgeInSeconds = 1.5f, SecondsUntilNextBonusHour = 90 };
             ServerStatisticsResponse oldStats = new ServerStatisticsResponse(258) { SignedInGamerProfiles = 300, TickerText = "news", ChatMessageAgeInSeconds = 1.5f };
 
-            ServerStatisticsResponse current = ServerStatisticsResponse.Deseralize(Written(stats), 259);
-            ServerStatisticsResponse old = ServerStatisticsResponse.Deseralize(Written(oldStats), 258);
+            ServerStatisticsResponse current = ServerStatisticsResponse.Deserialize(Written(stats), 259);
+            ServerStatisticsResponse old = ServerStatisticsResponse.Deserialize(Written(oldStats), 258);
 
             Assert.Equal(300, current.SignedInGamerProfiles);
             Assert.Equal(2, current.OnlineGames);
