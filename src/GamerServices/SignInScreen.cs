@@ -111,24 +111,24 @@ namespace Microsoft.Xna.Framework.GamerServices
 			}
 			else if(response.LogonResponseMessage != null)
 			{
-				var messsage = response.LogonResponseMessage;
+				var logonResponse = response.LogonResponseMessage;
 
-				if(!messsage.Success)
+				if(!logonResponse.Success)
 				{
 					result = LoginSteamUserResult.Failed;
-					message = messsage.NonSuccessMessage;
+					message = logonResponse.NonSuccessMessage;
 				}
 				else if(response.Result == LoginSteamUserResult.Success)
 				{
-					retVal.SignInReturnValues = new SignInReturnValues(messsage.Gamertag, messsage.Email, messsage.GamerData, messsage.IsAllowedToPlayOnlineGames, messsage.Message, messsage.LanguageCode);
+					retVal.SignInReturnValues = new SignInReturnValues(logonResponse.Gamertag, logonResponse.Email, logonResponse.GamerData, logonResponse.IsAllowedToPlayOnlineGames, logonResponse.Message, logonResponse.LanguageCode);
 
 					// The gamer is added both to the in-memory list and to local storage, with the
 					// shared code and automatic sign-in off.
 					GamerSigningIn = new SignedInGamer()
 					{
-						DisplayName = messsage.Gamertag,
-						Gamertag = messsage.Gamertag,
-						Email = messsage.Email,
+						DisplayName = logonResponse.Gamertag,
+						Gamertag = logonResponse.Gamertag,
+						Email = logonResponse.Email,
 						Code = testCode,
 						SavePassword = true,
 						SignInAutomatically = false,
@@ -285,25 +285,25 @@ namespace Microsoft.Xna.Framework.GamerServices
 					}
 					else
 					{
-						var messsage = response.LogonResponseMessage;
+						var logonResponse = response.LogonResponseMessage;
 
 						retVal.SignReturnValues = new SignInReturnValues(
-						messsage.Gamertag,
-						messsage.Email,
-						messsage.GamerData,
-						messsage.IsAllowedToPlayOnlineGames,
-						messsage.Message,
-						messsage.LanguageCode);
+						logonResponse.Gamertag,
+						logonResponse.Email,
+						logonResponse.GamerData,
+						logonResponse.IsAllowedToPlayOnlineGames,
+						logonResponse.Message,
+						logonResponse.LanguageCode);
 
 						GamerSigningIn = new SignedInGamer()
 						{
-							DisplayName = messsage.Gamertag,
-							Gamertag = messsage.Gamertag,
-							Email = messsage.Email,
+							DisplayName = logonResponse.Gamertag,
+							Gamertag = logonResponse.Gamertag,
+							Email = logonResponse.Email,
 							Code = testCode,
 							SavePassword = true,
 							SignInAutomatically = false,
-							GamerData = messsage.GamerData
+							GamerData = logonResponse.GamerData
 						};
 						LocallyStoredGamers.Add(GamerSigningIn);
 						GamersLocalStorage.TryAddOrUpdateStoredGamer(GamerSigningIn);

@@ -53,7 +53,7 @@ namespace Microsoft.Xna.Framework.Net
         private static int numOfNewMachinesStillToJoin;
         private static List<NetworkMachine> networkMachinesPendingFalconJoin;
         private static List<Tuple<int, int>> networkMachinesPendingJoinSessionResponse;
-        private static Queue<NetworkMachine> networkMachinesJustFullyJoint = new Queue<NetworkMachine>();
+        private static Queue<NetworkMachine> networkMachinesJustFullyJoined = new Queue<NetworkMachine>();
         private static NetOperationCallback<object> connectToServerCallback;
 
         private int remoteGamerIdCount;
@@ -107,7 +107,7 @@ namespace Microsoft.Xna.Framework.Net
         private static bool wasConnectionToServerLost;
 
         private static ChatMessageCallback chatMessageCallback;
-        private static ServerStatisticsCallback serverStatisticksCallback;
+        private static ServerStatisticsCallback serverStatisticsCallback;
         private static ServerConnectionChanged serverConnectionChangedCallback;
 
         private static EditGamerMessage editGamerRequestMsg;
@@ -382,7 +382,7 @@ namespace Microsoft.Xna.Framework.Net
                             {
                                 networkMachinesPendingFalconJoin.Remove(pendingMachine);
                                 pendingMachine.FalconPeerId = falconPeerId;
-                                networkMachinesJustFullyJoint.Enqueue(pendingMachine);
+                                networkMachinesJustFullyJoined.Enqueue(pendingMachine);
                                 return;
                             }
                         }
@@ -392,7 +392,7 @@ namespace Microsoft.Xna.Framework.Net
                             if (TryFindNetworkMachinePendingFalconJoin(originMachineId, out pendingMachine))
                             {
                                 pendingMachine.FalconPeerId = falconPeerId;
-                                networkMachinesJustFullyJoint.Enqueue(pendingMachine);
+                                networkMachinesJustFullyJoined.Enqueue(pendingMachine);
                                 networkMachinesPendingFalconJoin.Remove(pendingMachine);
                                 return;
                             }
@@ -709,7 +709,7 @@ namespace Microsoft.Xna.Framework.Net
 
                 NetworkGamer senderNetworkGamer;
                 if (NetExtensions.TryFindNetworkGamer(RemoteGamers, senderId, out senderNetworkGamer)
-                    || networkMachinesJustFullyJoint.Any(m => NetExtensions.TryFindNetworkGamer(m.Gamers, senderId, out senderNetworkGamer)))
+                    || networkMachinesJustFullyJoined.Any(m => NetExtensions.TryFindNetworkGamer(m.Gamers, senderId, out senderNetworkGamer)))
                 {
                     FalconUDP.QualityOfService qos = FalconPeer.GetPeerQualityOfService(senderNetworkGamer.FalconPeerId);
                     senderNetworkGamer.Machine.RoundTripTime = qos.RoudTripTime;
@@ -958,7 +958,7 @@ namespace Microsoft.Xna.Framework.Net
                     }
 
                     NetworkMachine newMachine = NetworkMachine.CreateRemoteNetworkMachine(this, machineId, packet.PeerId, localIpEndPoints, networkGamers);
-                    networkMachinesJustFullyJoint.Enqueue(newMachine);
+                    networkMachinesJustFullyJoined.Enqueue(newMachine);
                     FalconPeer.EnqueueSendTo(packet.PeerId, SendOptions.ReliableOrdered, responsePacket);
                     SendNewMachine(newMachine, punchThroughToken);
                 }
@@ -1003,7 +1003,7 @@ namespace Microsoft.Xna.Framework.Net
                    {
                        // the host
                        machine.FalconPeerId = packet.PeerId;
-                       networkMachinesJustFullyJoint.Enqueue(machine);
+                       networkMachinesJustFullyJoined.Enqueue(machine);
                        session.Host = machine.Gamers.FirstOrDefault(g => g.IsHost);
                    }
                    else
@@ -1023,7 +1023,7 @@ namespace Microsoft.Xna.Framework.Net
                                if (pendingMachineId == machine.Id)
                                {
                                    networkMachinesPendingJoinSessionResponse.RemoveAt(j);
-                                   networkMachinesJustFullyJoint.Enqueue(machine);
+                                   networkMachinesJustFullyJoined.Enqueue(machine);
                                    punchedThrough = true;
                                    break;
                                }
@@ -1571,11 +1571,11 @@ namespace Microsoft.Xna.Framework.Net
                     break;
 
                 case ServerMessageType.ServerStatisticsResponse:
-                    if (serverStatisticksCallback == null)
+                    if (serverStatisticsCallback == null)
                         return;
 
                     ServerStatisticsResponse serverStatisticsResponse = ServerStatisticsResponse.Deserialize(packet, gameVersion);
-                    serverStatisticksCallback(serverStatisticsResponse.SignedInGamerProfiles,
+                    serverStatisticsCallback(serverStatisticsResponse.SignedInGamerProfiles,
                         serverStatisticsResponse.OnlineGames, 
                         serverStatisticsResponse.TickerText, 
                         serverStatisticsResponse.ChatMessageAgeInSeconds,  
@@ -2179,7 +2179,7 @@ namespace Microsoft.Xna.Framework.Net
             joinSessionEllapsedAtStart = FalconPeer.GetEllapsedSinceStarted();
             networkMachinesPendingJoinSessionResponse = new List<Tuple<int, int>>();
             networkMachinesPendingFalconJoin = new List<NetworkMachine>();
-            networkMachinesJustFullyJoint = new Queue<NetworkMachine>();
+            networkMachinesJustFullyJoined = new Queue<NetworkMachine>();
 
             if (avaliableSession.IsServerGame)
             {
@@ -2215,9 +2215,9 @@ namespace Microsoft.Xna.Framework.Net
         {
             this.CheckNotDisposed();
 
-            while (networkMachinesJustFullyJoint.Count > 0)
+            while (networkMachinesJustFullyJoined.Count > 0)
             {
-                NetworkMachine machine = networkMachinesJustFullyJoint.Dequeue();
+                NetworkMachine machine = networkMachinesJustFullyJoined.Dequeue();
                 RemoteMachines.Add(machine);
                 stringBuilder.Clear();
                 for (int i = 0; i < machine.Gamers.Count; i++)
@@ -2389,12 +2389,12 @@ namespace Microsoft.Xna.Framework.Net
 
         public static void SetGetServerStatisticsCallback(ServerStatisticsCallback callback)
         {
-            NetworkSession.serverStatisticksCallback = callback;
+            NetworkSession.serverStatisticsCallback = callback;
         }
 
         public static void GetServerStatisticsAsync()
         {
-            if (NetworkSession.serverStatisticksCallback == null)
+            if (NetworkSession.serverStatisticsCallback == null)
                 throw new InvalidOperationException("set callback first using SetGetServerStatisticksCallback()");
 
             if (IsConnectedToServer)
