@@ -90,7 +90,7 @@ namespace Microsoft.Xna.Framework.GamerServices
                         // This version marker lets the reader tell the file apart from the old
                         // format. In the old format the first UInt16 was the gamer count, which
                         // stays below 32767.
-                        writer.Write((UInt16)(MagicNumber + 1));//magicNo + version
+                        writer.Write((UInt16)(MagicNumber + FileVersion));//magicNo + version
                         // The count is cast to UInt16, so more than 65535 gamers would wrap
                         // around.
                         writer.Write((UInt16)gamers.Count);

@@ -455,7 +455,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 					Data = g.GamerData
 				});
 
-			Guide.ShowSignInFuncDelegate((List<StoredGamer>)gamers);
+			Guide.ShowSignInFuncDelegate(gamers);
 		}
 
 		/// <summary>

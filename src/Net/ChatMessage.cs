@@ -38,7 +38,7 @@ namespace Microsoft.Xna.Framework.Net
             if (packet.BytesRemaining > 0)
             {
                 var ages = packet.ReadUInt16();
-                var age = new TimeSpan(0, 0, (int)ages);
+                var age = new TimeSpan(0, 0, ages);
                 response.time = DateTime.Now - age;
             }
             return response;

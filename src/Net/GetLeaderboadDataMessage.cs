@@ -26,7 +26,7 @@ namespace Microsoft.Xna.Framework.Net
             packet.WriteBool(this.Index.HasValue);
             if (this.Index.HasValue)
             {
-                packet.WriteUInt32((UInt32)this.Index.Value);
+                packet.WriteUInt32(this.Index.Value);
             }
             packet.WriteUInt16(this.Count);
             // SearchText is always written, so it should not be null if the writer rejects null
@@ -42,7 +42,7 @@ namespace Microsoft.Xna.Framework.Net
             bool usingIndex = packet.ReadBool();
             if (usingIndex)
             {
-                msg.Index = (uint)packet.ReadUInt32();
+                msg.Index = packet.ReadUInt32();
             }
             msg.Count = packet.ReadUInt16();
             msg.SearchText = packet.ReadStringPrefixedWithSize(Encoding.UTF8);

@@ -28,8 +28,8 @@ namespace Microsoft.Xna.Framework.Net
             foreach (var row in this.Rows)
             {
                 packet.WriteStringPrefixSize(row.Gamertag, Encoding.UTF8);
-                packet.WriteInt32((Int32)row.Pos);
-                packet.WriteInt32((Int32)row.Score);
+                packet.WriteInt32(row.Pos);
+                packet.WriteInt32(row.Score);
             }
         }
 

@@ -90,9 +90,9 @@ namespace Microsoft.Xna.Framework.Net
                         }
                         else
                         {
-                            for (int i = 0; i < Gamer.SignedInGamers.Count; i--, i++)
+                            while (Gamer.SignedInGamers.Count > 0)
                             {
-                                SignedInGamer.RemoveSignedInGamer(Gamer.SignedInGamers[i], true);
+                                SignedInGamer.RemoveSignedInGamer(Gamer.SignedInGamers[0], true);
                             }
                         }
                     }
@@ -299,7 +299,7 @@ namespace Microsoft.Xna.Framework.Net
             else if (FalconPeer == null)
                 CreateAndStartFalconPeer(localPort);
 
-            if (foundAvaliableSessions != null)foundAvaliableSessions = null;
+            foundAvaliableSessions = null;
             #endregion
 
             if (isHost)
@@ -893,7 +893,7 @@ namespace Microsoft.Xna.Framework.Net
                 if ( AllGamers.Count + gamerDetails.Count > MaxGamers)
                 {
                     responsePacket.WriteBool(false);
-                    responsePacket.WriteByte((byte)0);
+                    responsePacket.WriteByte(0);
                     FalconPeer.EnqueueSendTo(packet.PeerId, SendOptions.ReliableOrdered, responsePacket);
                     return;
                 }
@@ -903,7 +903,7 @@ namespace Microsoft.Xna.Framework.Net
                 if (!TryGetNewGamerIds(false, gamerDetails, out firstGamerId, out numGamerIdsGranted))
                 {
                     responsePacket.WriteBool(false);
-                    responsePacket.WriteByte((byte)0);
+                    responsePacket.WriteByte(0);
                     FalconPeer.EnqueueSendTo(packet.PeerId, SendOptions.ReliableOrdered, responsePacket);
                     return;
                 }
@@ -913,9 +913,8 @@ namespace Microsoft.Xna.Framework.Net
                     IPEndPoint publicIp;
                     if (FalconPeer.TryGetPeerIPEndPoint(packet.PeerId, out publicIp))
                     {
-                        List<IPEndPoint> nonRedundantIps = localIpEndPoints;
                         bool publicExists = 
-                            nonRedundantIps.Exists(
+                            localIpEndPoints.Exists(
                                 ip => ip.Address.Equals(publicIp.Address) && ip.Port == publicIp.Port);
                         
                         if (!publicExists)
@@ -992,7 +991,6 @@ namespace Microsoft.Xna.Framework.Net
                 NetworkSession session = new NetworkSession(avaliableSessionJoining.SessionType, numGamerIdsGranted, 
                     maxGamers, 0, avaliableSessionJoining.SessionProperties, false);
 
-                int machineIdIterator = 0;
                 List<IPEndPoint> ipsToPunchThroughTo = new List<IPEndPoint>();
 
                 numOfNewMachinesStillToJoin = 0;
@@ -2315,9 +2313,9 @@ namespace Microsoft.Xna.Framework.Net
             if (wasConnectionToServerLost)
             {
                 wasConnectionToServerLost = false;
-                for (int i = 0; i < Gamer.SignedInGamers.Count; i--, i++)
+                while (Gamer.SignedInGamers.Count > 0)
                 {
-                    SignedInGamer.RemoveSignedInGamer(Gamer.SignedInGamers[i], false);
+                    SignedInGamer.RemoveSignedInGamer(Gamer.SignedInGamers[0], false);
                 }
             }
 
