@@ -7,7 +7,7 @@ using Xunit;
 namespace Microsoft.Xna.Framework.Net.Tests
 {
     /// <summary>
-    /// G13: gamers.cache, which every Guide job reads and writes.
+    /// gamers.cache, which every Guide job reads and writes.
     /// </summary>
     public class GamersCacheTests
     {

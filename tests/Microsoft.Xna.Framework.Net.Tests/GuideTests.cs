@@ -6,8 +6,8 @@ using Xunit;
 namespace Microsoft.Xna.Framework.Net.Tests
 {
     /// <summary>
-    /// The Guide jobs that need no server: G1 start, G2 show sign-in, G3 guest sign-in, G10
-    /// persist gamers, G11 read gamer data, G12 stop sign-in.
+    /// The Guide jobs that need no server: start, show sign-in, guest sign-in, persist gamers,
+    /// read gamer data and stop sign-in.
     /// </summary>
     public class GuideTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace Microsoft.Xna.Framework.Net.Tests
 {
     /// <summary>
-    /// The jobs that talk to the game server stand-in: G4–G9 and N8–N13.
+    /// The Guide and server jobs that talk to the game server stand-in.
     /// </summary>
     public class ServerJobTests
     {

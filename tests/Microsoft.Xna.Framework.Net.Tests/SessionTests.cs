@@ -11,7 +11,7 @@ using Xunit;
 namespace Microsoft.Xna.Framework.Net.Tests
 {
     /// <summary>
-    /// The session jobs N1–N7, N14 and N15. This process is one machine; each other machine is
+    /// The session jobs. This process is one machine; each other machine is
     /// a Peer process with its own ports.
     /// </summary>
     public class SessionTests
