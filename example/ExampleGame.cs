@@ -95,6 +95,7 @@ namespace Example
                 for (int i = 0; i < line.Length; i++)
                     line[i] = reader.ReadByte();
                 Console.WriteLine(sender.Gamertag + " says: " + Encoding.UTF8.GetString(line));
+                session.Send();
                 Exit();
             }
         }
