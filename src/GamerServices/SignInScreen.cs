@@ -71,7 +71,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// Ignored when no sign-in is pending, so a reply arriving after a timeout or Stop is
 		/// dropped.
 		/// </summary>
-		internal void ProccessSignInResponse(GamerLogonResponseMessage response, bool failedToConnect = false)
+		internal void ProcessSignInResponse(GamerLogonResponseMessage response, bool failedToConnect = false)
 		{
 			if(!IsSigningInToServer)
 				return;
@@ -179,7 +179,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void SignInAsync(string gamertag, byte[] hash, string langCode, SignInOptions options, NetOperationCallback<SignInReturnValues> callback)
 		{
-			NetOperationCallback<object> signInCallbackWraper = null;
+			NetOperationCallback<object> signInCallbackWrapper = null;
 
 			signInCallback = callback;
 			ellapsedSinceSignInStart = TimeSpan.Zero;
@@ -191,7 +191,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 				// in. This is reported through the normal response path.
 				if(string.Compare(gamertag, g.Gamertag, StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					ProccessSignInResponse(new GamerLogonResponseMessage(NetworkSession.gameVersion) { Success = false, NonSuccessMessage = Strings.AlreadySignedIn });
+					ProcessSignInResponse(new GamerLogonResponseMessage(NetworkSession.gameVersion) { Success = false, NonSuccessMessage = Strings.AlreadySignedIn });
 					return;
 				}
 			}
@@ -204,9 +204,9 @@ namespace Microsoft.Xna.Framework.GamerServices
 			{
 				// When not connected, the logon is sent only after the connection succeeds. A
 				// failed connection is reported with failedToConnect set.
-				if(signInCallbackWraper == null)
+				if(signInCallbackWrapper == null)
 				{
-					signInCallbackWraper = (NetOperationResult<object> result) =>
+					signInCallbackWrapper = (NetOperationResult<object> result) =>
 						{
 							// The connection can finish after a timeout or Stop has cleared the
 							// callback, and then nothing is sent.
@@ -216,10 +216,10 @@ namespace Microsoft.Xna.Framework.GamerServices
 							if(result.Success)
 								NetworkSession.SendLogonMessage(gamertag, hash, langCode);
 							else
-								ProccessSignInResponse(new GamerLogonResponseMessage(NetworkSession.gameVersion) { Success = false, NonSuccessMessage = result.NonSuccessMessage }, true);
+								ProcessSignInResponse(new GamerLogonResponseMessage(NetworkSession.gameVersion) { Success = false, NonSuccessMessage = result.NonSuccessMessage }, true);
 						};
 				}
-				NetworkSession.ConnectToServerAsync(signInCallbackWraper);
+				NetworkSession.ConnectToServerAsync(signInCallbackWrapper);
 			}
 		}
 
@@ -229,7 +229,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void SignInSteamUserAsync(ulong steamId, string langCode, NetOperationCallback<SignInSteamUserReturnValues> callback)
 		{
-			NetOperationCallback<object> loginSteamUserCallbackWraper = null;
+			NetOperationCallback<object> loginSteamUserCallbackWrapper = null;
 
 			signInSteamUserCallback = callback;
 			ellapsedSinceSignInSteamUserStart = TimeSpan.Zero;
@@ -240,9 +240,9 @@ namespace Microsoft.Xna.Framework.GamerServices
 			}
 			else
 			{
-				if(loginSteamUserCallbackWraper == null)
+				if(loginSteamUserCallbackWrapper == null)
 				{
-					loginSteamUserCallbackWraper = (NetOperationResult<object> result) =>
+					loginSteamUserCallbackWrapper = (NetOperationResult<object> result) =>
 						{
 							if(!IsSigningInSteamUser)
 								return;
@@ -257,7 +257,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 							}
 						};
 				}
-				NetworkSession.ConnectToServerAsync(loginSteamUserCallbackWraper);
+				NetworkSession.ConnectToServerAsync(loginSteamUserCallbackWrapper);
 			}
 		}
 
@@ -331,7 +331,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void RetrieveProfileAsync(string gamertag, string pass, string langCode, NetOperationCallback<RetriveProfileReturnValues> callback)
 		{
-			NetOperationCallback<object> retrieveProfileCallbackWraper = null;
+			NetOperationCallback<object> retrieveProfileCallbackWrapper = null;
 
 			retrieveProfileCallback = callback;
 			ellapsedSinceRetrieveProfileStart = TimeSpan.Zero;
@@ -353,9 +353,9 @@ namespace Microsoft.Xna.Framework.GamerServices
 			}
 			else
 			{
-				if(retrieveProfileCallbackWraper == null)
+				if(retrieveProfileCallbackWrapper == null)
 				{
-					retrieveProfileCallbackWraper = (NetOperationResult<object> result) =>
+					retrieveProfileCallbackWrapper = (NetOperationResult<object> result) =>
 						{
 							if(!IsRetrievingProfile)
 								return;
@@ -366,7 +366,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 								CallRequestProfileCallback(false, result.NonSuccessMessage, null);
 						};
 				}
-				NetworkSession.ConnectToServerAsync(retrieveProfileCallbackWraper);
+				NetworkSession.ConnectToServerAsync(retrieveProfileCallbackWrapper);
 			}
 		}
 
@@ -470,7 +470,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 			{
 				ellapsedSinceSignInStart += gameTime.ElapsedGameTime;
 				if(ellapsedSinceSignInStart > signInTimeout)
-					ProccessSignInResponse(new GamerLogonResponseMessage(NetworkSession.gameVersion) { Success = false, NonSuccessMessage = "timed-out" }, true);
+					ProcessSignInResponse(new GamerLogonResponseMessage(NetworkSession.gameVersion) { Success = false, NonSuccessMessage = "timed-out" }, true);
 			}
 
 			if(IsCreatingNewGamer)

@@ -10,7 +10,7 @@ namespace Microsoft.Xna.Framework.Net
         /// Copies Pos, Gamertag and Score from each row into new rows, keeping the order. Empty
         /// data gives empty Rows.
         /// </summary>
-        internal static LeaderboardValues FromLeaderboarData(LeaderboardData data)
+        internal static LeaderboardValues FromLeaderboardData(LeaderboardData data)
         {
             LeaderboardValues values = new LeaderboardValues();
 

@@ -107,7 +107,7 @@ namespace Microsoft.Xna.Framework.Net
             else
             {
                 // Packets come out in the order they were added, whatever the sender.
-                KeyValuePair<Packet, NetworkGamer> recieved = receivedPackets.Dequeue();
+                KeyValuePair<Packet, NetworkGamer> received = receivedPackets.Dequeue();
 
 
                 // The packet the reader held before goes back to the pool before the reader takes
@@ -116,8 +116,8 @@ namespace Microsoft.Xna.Framework.Net
                 {
                     NetworkSession.FalconPeer.ReturnPacketToPool(data.Packet);
                 }
-                data.Packet = recieved.Key;
-                sender = recieved.Value;
+                data.Packet = received.Key;
+                sender = received.Value;
                 // The returned count is the payload left unread, and does not include the header.
                 return data.Packet.BytesRemaining;
             }

@@ -726,12 +726,12 @@ namespace Microsoft.Xna.Framework.Net
                     }
                     else
                     {
-                        LocalNetworkGamer localReceipientGamer;
-                        if (NetExtensions.TryLocalFindNetworkGamer(this.LocalGamers, recipientId, out localReceipientGamer))
+                        LocalNetworkGamer localRecipientGamer;
+                        if (NetExtensions.TryLocalFindNetworkGamer(this.LocalGamers, recipientId, out localRecipientGamer))
                         {
                             Packet receivedPacket = FalconPeer.BorrowPacketFromPool();
                             Packet.Clone(packet, receivedPacket, false);
-                            localReceipientGamer.AddReceivedPacket(receivedPacket, senderNetworkGamer);
+                            localRecipientGamer.AddReceivedPacket(receivedPacket, senderNetworkGamer);
                         }
                     }
                 }
@@ -1491,7 +1491,7 @@ namespace Microsoft.Xna.Framework.Net
                         GamerLogonResponseMessage.Deserialize(packet, gameVersion);
 
                     if (SignInScreen.Instance != null)
-                        SignInScreen.Instance.ProccessSignInResponse(gamerLogonResponseMessage, false);
+                        SignInScreen.Instance.ProcessSignInResponse(gamerLogonResponseMessage, false);
 
                     break;
 
@@ -1610,7 +1610,7 @@ namespace Microsoft.Xna.Framework.Net
 
                     if (getLeaderboardDataCallback != null)
                     {
-                        LeaderboardValues vals = LeaderboardValues.FromLeaderboarData(lbd);
+                        LeaderboardValues vals = LeaderboardValues.FromLeaderboardData(lbd);
                         getLeaderboardDataCallback(vals);
                         getLeaderboardDataCallback = null;
                     }
@@ -1873,7 +1873,7 @@ namespace Microsoft.Xna.Framework.Net
             SendServerMessage(ServerMessageType.RequestProfile, msg);
         }
 
-        internal static void SendRequestPasswordReset(string gamertagOrEmalAddress, NetOperationCallback<object> callback)
+        internal static void SendRequestPasswordReset(string gamertagOrEmailAddress, NetOperationCallback<object> callback)
         {
             NetOperationCallback<object> connectCallback = null;
 
@@ -1883,7 +1883,7 @@ namespace Microsoft.Xna.Framework.Net
                 requestPasswordResetCallback = callback;
 
                 ForgotPasswordMessage msg = new ForgotPasswordMessage();
-                msg.GamertagOrEmail = gamertagOrEmalAddress;
+                msg.GamertagOrEmail = gamertagOrEmailAddress;
                 SendServerMessage(ServerMessageType.RequestPasswordReset, msg);
             }
             else
@@ -1896,7 +1896,7 @@ namespace Microsoft.Xna.Framework.Net
                     {
                         if (result.Success)
                         {
-                            SendRequestPasswordReset(gamertagOrEmalAddress, callback);
+                            SendRequestPasswordReset(gamertagOrEmailAddress, callback);
                         }
                         else
                         {
