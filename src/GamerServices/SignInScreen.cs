@@ -179,8 +179,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void SignInAsync(string gamertag, byte[] hash, string langCode, SignInOptions options, NetOperationCallback<SignInReturnValues> callback)
 		{
-			NetOperationCallback<object> signInCallbackWrapper = null;
-
 			signInCallback = callback;
 			ellapsedSinceSignInStart = TimeSpan.Zero;
 			GamerSigningIn.SignInOptions = options;
@@ -204,21 +202,18 @@ namespace Microsoft.Xna.Framework.GamerServices
 			{
 				// When not connected, the logon is sent only after the connection succeeds. A
 				// failed connection is reported with failedToConnect set.
-				if(signInCallbackWrapper == null)
-				{
-					signInCallbackWrapper = (NetOperationResult<object> result) =>
-						{
-							// The connection can finish after a timeout or Stop has cleared the
-							// callback, and then nothing is sent.
-							if(!IsSigningInToServer)
-								return;
+				NetOperationCallback<object> signInCallbackWrapper = (NetOperationResult<object> result) =>
+					{
+						// The connection can finish after a timeout or Stop has cleared the
+						// callback, and then nothing is sent.
+						if(!IsSigningInToServer)
+							return;
 
-							if(result.Success)
-								NetworkSession.SendLogonMessage(gamertag, hash, langCode);
-							else
-								ProcessSignInResponse(new GamerLogonResponseMessage(NetworkSession.gameVersion) { Success = false, NonSuccessMessage = result.NonSuccessMessage }, true);
-						};
-				}
+						if(result.Success)
+							NetworkSession.SendLogonMessage(gamertag, hash, langCode);
+						else
+							ProcessSignInResponse(new GamerLogonResponseMessage(NetworkSession.gameVersion) { Success = false, NonSuccessMessage = result.NonSuccessMessage }, true);
+					};
 				NetworkSession.ConnectToServerAsync(signInCallbackWrapper);
 			}
 		}
@@ -229,8 +224,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void SignInSteamUserAsync(ulong steamId, string langCode, NetOperationCallback<SignInSteamUserReturnValues> callback)
 		{
-			NetOperationCallback<object> loginSteamUserCallbackWrapper = null;
-
 			signInSteamUserCallback = callback;
 			ellapsedSinceSignInSteamUserStart = TimeSpan.Zero;
 
@@ -240,23 +233,20 @@ namespace Microsoft.Xna.Framework.GamerServices
 			}
 			else
 			{
-				if(loginSteamUserCallbackWrapper == null)
-				{
-					loginSteamUserCallbackWrapper = (NetOperationResult<object> result) =>
-						{
-							if(!IsSigningInSteamUser)
-								return;
+				NetOperationCallback<object> loginSteamUserCallbackWrapper = (NetOperationResult<object> result) =>
+					{
+						if(!IsSigningInSteamUser)
+							return;
 
-							if(result.Success)
-								NetworkSession.SendLoginSteamUserMessage(steamId, langCode);
-							else
-							{
-								var res = new LoginSteamUserResponse();
-								res.Result = LoginSteamUserResult.Failed;
-								ProcessSignInSteamUserResponse(res, true);
-							}
-						};
-				}
+						if(result.Success)
+							NetworkSession.SendLoginSteamUserMessage(steamId, langCode);
+						else
+						{
+							var res = new LoginSteamUserResponse();
+							res.Result = LoginSteamUserResult.Failed;
+							ProcessSignInSteamUserResponse(res, true);
+						}
+					};
 				NetworkSession.ConnectToServerAsync(loginSteamUserCallbackWrapper);
 			}
 		}
@@ -331,8 +321,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void RetrieveProfileAsync(string gamertag, string pass, string langCode, NetOperationCallback<RetriveProfileReturnValues> callback)
 		{
-			NetOperationCallback<object> retrieveProfileCallbackWrapper = null;
-
 			retrieveProfileCallback = callback;
 			ellapsedSinceRetrieveProfileStart = TimeSpan.Zero;
 
@@ -353,19 +341,16 @@ namespace Microsoft.Xna.Framework.GamerServices
 			}
 			else
 			{
-				if(retrieveProfileCallbackWrapper == null)
-				{
-					retrieveProfileCallbackWrapper = (NetOperationResult<object> result) =>
-						{
-							if(!IsRetrievingProfile)
-								return;
+				NetOperationCallback<object> retrieveProfileCallbackWrapper = (NetOperationResult<object> result) =>
+					{
+						if(!IsRetrievingProfile)
+							return;
 
-							if(result.Success)
-								NetworkSession.SendRequestProfile(gamertag, hash, langCode);
-							else
-								CallRequestProfileCallback(false, result.NonSuccessMessage, null);
-						};
-				}
+						if(result.Success)
+							NetworkSession.SendRequestProfile(gamertag, hash, langCode);
+						else
+							CallRequestProfileCallback(false, result.NonSuccessMessage, null);
+					};
 				NetworkSession.ConnectToServerAsync(retrieveProfileCallbackWrapper);
 			}
 		}
@@ -388,7 +373,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void CreateNewGamerAsync(string gamertag, string email, string pass, bool savePassword, bool signInAutomatically, ulong? steamId, byte[] gamerData, NetOperationCallback<byte[]> callback)
 		{
-			NetOperationCallback<object> createCallbackWrapper = null;
 			createGamerCallback = callback;
 			ellapsedSinceCreateGamerStart = TimeSpan.Zero;
 
@@ -400,19 +384,16 @@ namespace Microsoft.Xna.Framework.GamerServices
 			}
 			else
 			{
-				if(createCallbackWrapper == null)
-				{
-					createCallbackWrapper = (NetOperationResult<object> result) =>
-						{
-							if(!IsCreatingNewGamer)
-								return;
+				NetOperationCallback<object> createCallbackWrapper = (NetOperationResult<object> result) =>
+					{
+						if(!IsCreatingNewGamer)
+							return;
 
-							if(result.Success)
-								NetworkSession.SendCreateNewGamer(gamertag, email, hash, steamId, gamerData);
-							else
-								ProcessCreateGamerResponse(new CreateGamerResponse() { Success = false, NonSuccessMessage = result.NonSuccessMessage });
-						};
-				}
+						if(result.Success)
+							NetworkSession.SendCreateNewGamer(gamertag, email, hash, steamId, gamerData);
+						else
+							ProcessCreateGamerResponse(new CreateGamerResponse() { Success = false, NonSuccessMessage = result.NonSuccessMessage });
+					};
 				NetworkSession.ConnectToServerAsync(createCallbackWrapper);
 			}
 		}
@@ -422,10 +403,8 @@ namespace Microsoft.Xna.Framework.GamerServices
 		/// </summary>
 		internal void Stop(bool selectGamerFormClosed = false)
 		{
-			if(signInCallback != null)
-				signInCallback = null;
-			if(createGamerCallback != null)
-				createGamerCallback = null;
+			signInCallback = null;
+			createGamerCallback = null;
 
 			Visible = false;
 			Enabled = false;

@@ -1875,8 +1875,6 @@ namespace Microsoft.Xna.Framework.Net
 
         internal static void SendRequestPasswordReset(string gamertagOrEmailAddress, NetOperationCallback<object> callback)
         {
-            NetOperationCallback<object> connectCallback = null;
-
             if (IsConnectedToServer)
             {
                 // store callback 
@@ -1888,24 +1886,20 @@ namespace Microsoft.Xna.Framework.Net
             }
             else
             {
-
-                if (connectCallback == null)
+                // try connect first
+                NetOperationCallback<object> connectCallback = result =>
                 {
-                    // try connect first
-                    connectCallback = result =>
+                    if (result.Success)
                     {
-                        if (result.Success)
-                        {
-                            SendRequestPasswordReset(gamertagOrEmailAddress, callback);
-                        }
-                        else
-                        {
-                            Guide.ShowMessage(MessageBoxIcon.Error,
-                                Strings.GuideMessage_FailedToConnect,
-                                result.NonSuccessMessage);
-                        }
-                    };
-                }
+                        SendRequestPasswordReset(gamertagOrEmailAddress, callback);
+                    }
+                    else
+                    {
+                        Guide.ShowMessage(MessageBoxIcon.Error,
+                            Strings.GuideMessage_FailedToConnect,
+                            result.NonSuccessMessage);
+                    }
+                };
                 ConnectToServerAsync(connectCallback);
             }
         }
