@@ -37,8 +37,8 @@ namespace Microsoft.Xna.Framework.Net
             // Without the age field, time stays DateTime's default value.
             if (packet.BytesRemaining > 0)
             {
-                var ages = packet.ReadUInt16();
-                var age = new TimeSpan(0, 0, ages);
+                var ageSeconds = packet.ReadUInt16();
+                var age = new TimeSpan(0, 0, ageSeconds);
                 response.time = DateTime.Now - age;
             }
             return response;
